@@ -4,7 +4,9 @@ using System.Data.SqlClient;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
 using System.Threading.Tasks;
+using System.Transactions;
 using Dapper;
 using DueReservationReminder;
 using DueReservationReminder.Helpers;
@@ -104,6 +106,23 @@ public class JobsTests
         using (var connection = new SqlConnection(_connectionString))
             Assert.Equal((1, 6, "", DateTime.Today, 1), connection.QuerySingle<(int, int, string, DateTime, int)>("SELECT NPag, tipoDocumento, " +
                 "Priorita, DataCreaz, COUNT(DISTINCT OraCreaz) FROM tabTestateMessaggi WHERE idMessaggio > 41 GROUP BY 1, 2, 3, 4"));
+    }
+
+    [Fact]
+    public void SendSmsMultiple_WhileAnotherWriterHoldsANewId_TakesTheIdsAfterIt()
+    {
+        Task batch;
+        using (var other = new TransactionScope())
+        {
+            using (var context = VelroVelModelContext.Create(_connectionString))
+                Sql("INSERT INTO tabTestateMessaggi VALUES (@id, 1, 6, '', @Today, @Today, '330')", new { id = context.GetNewIdLazy(new tabTestateMessaggi()), DateTime.Today });
+            batch = Task.Run(() => new SmsService(_connectionString).SendSmsMultiple(new List<SmsMessage> { new SmsMessage { NumeroCellulareDestinatario = "331" } }));
+            Thread.Sleep(1000);
+            other.Complete();
+        }
+        batch.Wait();
+
+        Assert.Equal(new[] { (1, "330", (string)null), (2, "331", null) }, Messages());
     }
 
     [Fact]

@@ -25,7 +25,7 @@ namespace DueReservationReminder
 
             TimeSpan orarioInvio;
             // Only the hours and minutes are used, so "18:30:45" schedules at 18:30.
-            if (!TimeSpan.TryParse(_settings.OrarioInvioReminder, out orarioInvio))
+            if (!TimeSpan.TryParse(_settings?.OrarioInvioReminder, out orarioInvio))
             {
                 await Console.Out.WriteLineAsync("Errore formattazione orario di invio file settings.xml");
                 return;
@@ -100,7 +100,8 @@ namespace DueReservationReminder
                     if (_settings.InviaSoloPrenotazioniConfermate && p.Confermata != true) continue;
 
                     string testoMessaggio;
-                    // Any other code, including null or lowercase, gets the default text.
+                    // Any other code, including null or lowercase, or a language without its text,
+                    // gets the default text.
                     switch (p.LinguaPrenotazione)
                     {
                         case "EN":
@@ -125,7 +126,7 @@ namespace DueReservationReminder
                         Nominativo = p.Nominativo,
                         Coperti = p.NumeroCoperti
                     };
-                    testoMessaggio = testoMessaggio.FormatToken(tokenValues);
+                    testoMessaggio = (testoMessaggio ?? _settings.TestoMessaggio).FormatToken(tokenValues);
 
                     messaggi.Add(new SmsMessage
                     {

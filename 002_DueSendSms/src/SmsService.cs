@@ -34,6 +34,7 @@ namespace DueSendSms
                 return;
             }
 
+            using var batch = new TransactionScope();
             var nextId = -1;
 
             using (var context = VelroVelModelContext.Create(this._connectionString))
@@ -75,8 +76,8 @@ namespace DueSendSms
 
                 // Ids are handed out locally as nextId, nextId+1, and so on. For example, three
                 // messages with a first id of 500 get 500, 501 and 502. Only one new id is asked
-                // of the database, so the rows rely on no other writer taking the ids that follow
-                // it.
+                // of the database, in the batch's transaction, which keeps other writers from
+                // taking the ids that follow it until the rows are written.
                 nextId++;
             }
 
@@ -110,6 +111,7 @@ namespace DueSendSms
 
                 ts.Complete();
             }
+            batch.Complete();
 
         }
 
@@ -122,6 +124,7 @@ namespace DueSendSms
         {
             var now = DateTime.Now;
 
+            using var transaction = new TransactionScope(); // holds the new id until it is written
             using (var context = VelroVelModelContext.Create(this._connectionString))
             {
                 var tabTestate = new tabTestateMessaggi();  //Tabella Testate Messaggi
@@ -147,6 +150,7 @@ namespace DueSendSms
                 // A single SaveChanges writes the header and the detail together.
                 context.SaveChanges();
             }
+            transaction.Complete();
         }
 
 

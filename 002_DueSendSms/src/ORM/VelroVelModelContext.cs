@@ -35,13 +35,13 @@ namespace VelroVel.ORM
 
         /// <summary>
         /// Puts into outputId the next free id of the table's key column: its highest value + 1, or 1
-        /// when the table is empty. The id is read lazily, not reserved. The names come from the
-        /// model's metadata.
+        /// when the table is empty. The read locks the key until the caller's transaction ends. The
+        /// names come from the model's metadata.
         /// </summary>
         public virtual void GetNewId(string schema, string tableName, string pK, bool useLazy, ObjectParameter outputId)
         {
             outputId.Value = Database
-                .SqlQuery<int>($"SELECT COALESCE(MAX([{pK}]), 0) + 1 FROM [{schema}].[{tableName}]")
+                .SqlQuery<int>($"SELECT COALESCE(MAX([{pK}]), 0) + 1 FROM [{schema}].[{tableName}] WITH (UPDLOCK, HOLDLOCK)")
                 .Single();
         }
 
