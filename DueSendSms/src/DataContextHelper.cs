@@ -20,7 +20,7 @@ namespace DueSendSms
             var metadata = ((IObjectContextAdapter)context).ObjectContext.MetadataWorkspace;
 
             // Get the part of the model that contains info about the actual CLR types
-            var objectItemCollection = ((ObjectItemCollection)metadata.GetItemCollection(DataSpace.OSpace));
+            var objectItemCollection = (ObjectItemCollection)metadata.GetItemCollection(DataSpace.OSpace);
 
             // Get the entity type from the model that maps to the CLR type
             var entityType = metadata

@@ -37,9 +37,7 @@ namespace DueReservationReminder.Helpers
             
             using (var reader = XmlReader.Create("settings.xml"))
             {
-                var output = (T)serializer.Deserialize(reader);
-
-                return output;
+                return (T)serializer.Deserialize(reader);
             }
         }
 
